@@ -46,7 +46,7 @@ namespace SkillTalentTrees
         static bool Send(Component target, HitData hit)
         {
             if (Plugin.CurrentSwing == null || hit == null || hit.GetAttacker() != Player.m_localPlayer || hit.m_damage.m_chop <= 0f) return true;
-            int head = Plugin.Rank(Player.m_localPlayer, 2), lucky = Plugin.Rank(Player.m_localPlayer, 4), sap = Plugin.Rank(Player.m_localPlayer, 7);
+            int head = Plugin.Rank(Player.m_localPlayer, 2), lucky = Plugin.Rank(Player.m_localPlayer, 7), sap = Plugin.Rank(Player.m_localPlayer, 4);
             if (head == 0 && lucky == 0 && sap == 0) return true;
             var view = target.GetComponent<ZNetView>();
             if (!view || !view.IsValid()) return true;
