@@ -120,23 +120,24 @@ public class Attack
     public float m_attackStamina = 20f, m_attackRange = 2f;
 
     public float GetAttackStamina() => m_attackStamina;
+    /// <summary>The trees and logs standing within reach of the character.</summary>
+    public MonoBehaviour[] GetTargets() => MonoBehaviour.s_all.Where(m => (m is TreeBase || m is TreeLog) && m.gameObject.activeInHierarchy &&
+        Vector3.Distance(m.transform.position, m_character.transform.position) <= m_attackRange).ToArray();
 
     /// <summary>Hits every tree and log in reach, then wears the weapon and raises its skill (and Woodcutting on wood).</summary>
     public void DoMeleeAttack()
     {
         Vector3 from = m_character.transform.position;
-        bool wood = false;
-        foreach (MonoBehaviour m in MonoBehaviour.s_all.ToArray())
+        MonoBehaviour[] targets = GetTargets();
+        foreach (MonoBehaviour m in targets)
         {
-            if (!(m is TreeBase || m is TreeLog) || !m.gameObject.activeInHierarchy || Vector3.Distance(m.transform.position, from) > m_attackRange) continue;
             var hit = new HitData { m_damage = m_weapon.m_shared.m_damages, m_toolTier = m_weapon.m_shared.m_toolTier, m_point = m.transform.position,
                 m_dir = (m.transform.position - from).normalized, m_attacker = m_character.GetComponent<ZNetView>().GetZDO().m_uid };
             if (m is TreeBase tree) tree.Damage(hit); else ((TreeLog)m).Damage(hit);
-            wood = true;
         }
         m_weapon.m_durability -= m_weapon.m_shared.m_useDurabilityDrain;
         m_character.GetSkills().RaiseSkill(m_weapon.m_shared.m_skillType);
-        if (wood) m_character.GetSkills().RaiseSkill(Skills.SkillType.WoodCutting);
+        if (targets.Length > 0) m_character.GetSkills().RaiseSkill(Skills.SkillType.WoodCutting);
     }
 }
 
