@@ -19,7 +19,13 @@ public class World
     public static void Main(string[] args)
     {
         var world = new World(args.Length > 0 ? args[0] : null);
-        for (string line; (line = Console.ReadLine()) != null; world.Frame()) if (!world.Run(line)) Console.WriteLine(Usage);
+        for (string line; (line = Console.ReadLine()) != null;) world.Do(line);
+    }
+
+    /// <summary>Runs each command (the usage line for a bad one), then moves the clock on and runs a frame.</summary>
+    public void Do(params string[] lines)
+    {
+        foreach (string line in lines) { if (!Run(line)) Console.WriteLine(Usage); Frame(); }
     }
 
     public World(string file = null)
@@ -77,6 +83,7 @@ public class World
         return new ItemDrop.ItemData { m_shared = prefab.m_shared, m_dropPrefab = prefab.m_dropPrefab, m_stack = stack };
     }
 
+    public Transform Window => Utils.FindChild(Dialog.transform, "bkg");
     public Transform Panel => Utils.FindChild(Dialog.transform, "WoodcuttingTalentSidePanel");
     public Button[] Nodes => Panel.GetComponentsInChildren<EventTrigger>(true).Select(t => t.GetComponent<Button>()).ToArray();
     /// <summary>The panel's "x", reset and practice buttons.</summary>
@@ -145,13 +152,14 @@ public class World
         string[] t = Texts;
         Console.WriteLine(t[1] + "\n" + string.Join(" ", t.Skip(2).Take(8)) + "\n" + t[10] + "\n" + t[11]);
         Console.WriteLine(string.Join(" | ", Buttons.Skip(1).Select(b => b.GetComponentInChildren<Text>().text)));
-        Console.WriteLine("panel " + Corners(Panel) + ", window " + Corners(Utils.FindChild(Dialog.transform, "bkg")));
+        foreach (var (name, r) in new[] { ("panel", ScreenRect(Panel)), ("window", ScreenRect(Window)) }) Console.Write($"{name} ({r.xMin:0},{r.yMin:0})-({r.xMax:0},{r.yMax:0}) ");
+        Console.WriteLine();
     }
 
-    public static string Corners(Transform t)
+    public static Rect ScreenRect(Transform t)
     {
         var c = new Vector3[4];
         ((RectTransform)t).GetWorldCorners(c);
-        return $"({c[0].x:0},{c[0].y:0})-({c[2].x:0},{c[2].y:0})";
+        return new Rect(c[0].x, c[0].y, c[2].x - c[0].x, c[2].y - c[0].y);
     }
 }

@@ -66,7 +66,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)m_components[0];
-        public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => m_active = value;
 

@@ -30,7 +30,7 @@ public class JobTests
     static TestWorld Opened(string saved = null)
     {
         var w = new TestWorld(saved);
-        foreach (string c in new[] { "level 40", "skills", "arrow WoodCutting" }) { w.Run(c); w.Frame(); }
+        w.Do("level 40", "skills", "arrow WoodCutting");
         return w;
     }
 
@@ -80,27 +80,15 @@ public class JobTests
         Assert.Equal(20f, w.Attack().GetAttackStamina());
     }
 
-    static (Rect panel, Rect window) Placement(TestWorld w)
-    {
-        var c = new Vector3[4];
-        ((RectTransform)w.Panel).GetWorldCorners(c);
-        var panel = new Rect(c[0].x, c[0].y, c[2].x - c[0].x, c[2].y - c[0].y);
-        ((RectTransform)Utils.FindChild(w.Dialog.transform, "bkg")).GetWorldCorners(c);
-        return (panel, new Rect(c[0].x, c[0].y, c[2].x - c[0].x, c[2].y - c[0].y));
-    }
-
     [Fact]
     public void PanelStandsBesideTheWindowInsideTheScreenAndHidesOnDeath()
     {
         using TestWorld w = Opened();
-        var (panel, window) = Placement(w);
-        Assert.True(panel.xMin > window.xMax);
-        w.Run("screen 1000 700");
-        w.Frame();
-        (panel, window) = Placement(w);
-        Assert.True(panel.xMax < window.xMin && panel.xMin >= 0 && panel.yMin >= 0 && panel.yMax <= 700, panel.ToString());
-        w.Run("die");
-        w.Frame();
+        Assert.True(World.ScreenRect(w.Panel).xMin > World.ScreenRect(w.Window).xMax);
+        w.Do("screen 1000 700");
+        Rect panel = World.ScreenRect(w.Panel);
+        Assert.True(panel.xMax < World.ScreenRect(w.Window).xMin && panel.xMin >= 0 && panel.yMin >= 0 && panel.yMax <= 700);
+        w.Do("die");
         Assert.False(w.Panel.gameObject.activeInHierarchy);
     }
 }

@@ -8,12 +8,11 @@ public class SaveAndPlayTests
     {
         string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".sav");
         using var w = new TestWorld(null, file);
-        foreach (string c in new[] { "level 40", "skills", "arrow WoodCutting", "click 0", "click 0", "save", "click 0" }) { w.Run(c); w.Frame(); }
+        w.Do("level 40", "skills", "arrow WoodCutting", "click 0", "click 0", "save", "click 0");
         w.Player.Load(new ZPackage(File.ReadAllBytes(file)));
         w.Frame();
         Assert.Equal("2/5", w.Texts[2]);
-        w.Run("relog");
-        w.Frame();
+        w.Do("relog");
         Assert.Equal("2;40;2;0;0;0;0;0;0;0", w.Player.m_customData[TestWorld.Key]);
         File.Delete(file);
     }
@@ -29,7 +28,7 @@ public class SaveAndPlayTests
         }
         using (var w = new TestWorld("2;100;5;0;0;0;0;0;0;9"))
         {
-            foreach (string c in new[] { "skills", "arrow WoodCutting", "click 0" }) { w.Run(c); w.Frame(); }
+            w.Do("skills", "arrow WoodCutting", "click 0");
             Assert.Equal("2;100;5;0;0;0;0;0;0;9", w.Player.m_customData[TestWorld.Key]);
             Assert.Equal("Save data preserved; see game log.", w.Texts[11]);
             Assert.Equal(20f, w.Attack().GetAttackStamina());

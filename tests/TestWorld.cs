@@ -13,7 +13,7 @@ public sealed class TestWorld : World, IDisposable
     public string[] Chop(int n)
     {
         int before = ItemDrop.s_created.Count;
-        for (int i = 0; i < n; i++) { Run("chop"); Frame(); }
+        Do(Enumerable.Repeat("chop", n).ToArray());
         return ItemDrop.s_created.Skip(before).Select(d => d.gameObject.name).ToArray();
     }
 
