@@ -142,7 +142,7 @@ public class World
         if (attack.GetTargets().Length == 0) UnityEngine.Object.Instantiate(TreePrefab, TreeSpot, Quaternion.identity);
     }
 
-    static float Health(MonoBehaviour target) => target.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, target is TreeBase tree ? tree.m_health : 0);
+    static float Health(MonoBehaviour target) => target.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, target is TreeBase tree ? tree.m_health : ((TreeLog)target).m_health);
 
     public void Frame()
     {

@@ -74,7 +74,7 @@ namespace SkillTalentTrees
             var tree = target as TreeBase;
             var log = target as TreeLog;
             ZDO zdo = view.GetZDO();
-            float maxHealth = tree ? tree.m_health : 0f;
+            float maxHealth = tree ? tree.m_health : log.m_health;
             float before = zdo.GetFloat(ZDOVars.s_health, maxHealth);
             var drops = Drops(target);
             HitData effective = hit.Clone();

@@ -125,7 +125,7 @@ public class TreeLog : MonoBehaviour
     public GameObject m_subLogPrefab;
     ZNetView m_nview;
 
-    void Awake() { m_nview = GetComponent<ZNetView>(); m_nview.GetZDO().Set(ZDOVars.s_health, m_health); m_nview.Register<HitData>("RPC_Damage", RPC_Damage); }
+    void Awake() { m_nview = GetComponent<ZNetView>(); m_nview.Register<HitData>("RPC_Damage", RPC_Damage); }
     public void Damage(HitData hit) => m_nview.InvokeRPC("RPC_Damage", hit);
     void RPC_Damage(long sender, HitData hit) => TreeBase.Hit(this, m_nview, hit, m_damages, m_minToolTier, m_health, m_subLogPrefab);
 }
