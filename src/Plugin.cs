@@ -132,12 +132,12 @@ namespace SkillTalentTrees
             {
                 Player p = Player.m_localPlayer;
                 if (!p || p.GetInventory() != __instance) return;
-                int miner = Rank(p, 3), porter = Rank(p, 6);
-                if (miner == 0 && porter == 0) return;
+                int haul = Rank(p, 3), porter = Rank(p, 6);
+                if (haul == 0 && porter == 0) return;
                 float removed = 0f;
                 foreach (ItemDrop.ItemData item in __instance.GetAllItems())
                     if (item.m_dropPrefab && Wood.IsWood(item.m_dropPrefab.name))
-                        removed += item.GetWeight(-1) * (1f - TalentState.WeightMultiplier(miner) * TalentState.PorterMultiplier(porter));
+                        removed += item.GetWeight(-1) * (1f - TalentState.WeightMultiplier(haul) * TalentState.PorterMultiplier(porter));
                 __result = Mathf.Max(0f, __result - removed);
             }
         }

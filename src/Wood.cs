@@ -46,15 +46,15 @@ namespace SkillTalentTrees
         static bool Send(Component target, HitData hit)
         {
             if (Plugin.CurrentSwing == null || hit == null || hit.GetAttacker() != Player.m_localPlayer || hit.m_damage.m_chop <= 0f) return true;
-            int head = Plugin.Rank(Player.m_localPlayer, 2), lucky = Plugin.Rank(Player.m_localPlayer, 7), sap = Plugin.Rank(Player.m_localPlayer, 4);
-            if (head == 0 && lucky == 0 && sap == 0) return true;
+            int lucky = Plugin.Rank(Player.m_localPlayer, 2), resin = Plugin.Rank(Player.m_localPlayer, 7), kindling = Plugin.Rank(Player.m_localPlayer, 4);
+            if (lucky == 0 && resin == 0 && kindling == 0) return true;
             var view = target.GetComponent<ZNetView>();
             if (!view || !view.IsValid()) return true;
             var package = new ZPackage();
             package.Write(Plugin.CurrentSwing.Token);
-            package.Write(head);
             package.Write(lucky);
-            package.Write(sap);
+            package.Write(resin);
+            package.Write(kindling);
             hit.Serialize(ref package);
             view.InvokeRPC(Rpc, package);
             return false;
@@ -64,11 +64,11 @@ namespace SkillTalentTrees
         {
             if (!target || !view || !view.IsValid() || !view.IsOwner()) return;
             string token = package.ReadString();
-            int head = package.ReadInt(), lucky = package.ReadInt(), sap = package.ReadInt();
+            int lucky = package.ReadInt(), resin = package.ReadInt(), kindling = package.ReadInt();
             var hit = new HitData();
             hit.Deserialize(ref package);
             Player player = hit.GetAttacker() as Player;
-            if (!player || token.Length != 32 || head < 0 || head > 5 || lucky < 0 || lucky > 5 || sap < 0 || sap > 5 || hit.m_damage.m_chop <= 0f) return;
+            if (!player || token.Length != 32 || lucky < 0 || lucky > 5 || resin < 0 || resin > 5 || kindling < 0 || kindling > 5 || hit.m_damage.m_chop <= 0f) return;
             var owner = player.GetComponent<ZNetView>();
             if (!owner || !owner.IsValid() || owner.GetZDO().GetOwner() != sender) return;
             var tree = target as TreeBase;
@@ -91,9 +91,9 @@ namespace SkillTalentTrees
             damage.Invoke(target, new object[] { sender, hit });
             float after = !target || !view || !view.IsValid() ? 0f : zdo.GetFloat(ZDOVars.s_health, maxHealth);
             if (!destroys || alreadyDamaged || after >= before) return;
-            if (sap > 0 && UnityEngine.Random.value < sap * 0.2f) Spawn(ObjectDB.instance.GetItemPrefab("Wood"), location, cheated);
-            if (lucky > 0 && UnityEngine.Random.value < lucky * 0.1f) Spawn(ObjectDB.instance.GetItemPrefab("Resin"), location + Vector3.right * 0.2f, cheated);
-            if (UnityEngine.Random.value >= TalentState.WoodChance(head)) return;
+            if (kindling > 0 && UnityEngine.Random.value < kindling * 0.2f) Spawn(ObjectDB.instance.GetItemPrefab("Wood"), location, cheated);
+            if (resin > 0 && UnityEngine.Random.value < resin * 0.1f) Spawn(ObjectDB.instance.GetItemPrefab("Resin"), location + Vector3.right * 0.2f, cheated);
+            if (UnityEngine.Random.value >= TalentState.WoodChance(lucky)) return;
             float total = 0f;
             foreach (float weight in drops.Values) total += weight;
             float roll = UnityEngine.Random.value * total;
