@@ -27,8 +27,8 @@ namespace SkillTalentTrees
             "Reduce remaining carried wood weight by 8% per rank. Maximum: 40%; combines with Timber Haul for 70% total.",
             "10% chance per rank to collect +1 resin on each damaging axe hit against a tree or log. Maximum: 50%."
         };
-        private static readonly Button[] nodes = new Button[8];
-        private static readonly TMP_Text[] ranks = new TMP_Text[8];
+        private static readonly Button[] nodes = new Button[TalentState.Count];
+        private static readonly TMP_Text[] ranks = new TMP_Text[TalentState.Count];
         private static SkillsDialog dialog;
         private static RectTransform frame;
         private static GameObject panel;
@@ -132,9 +132,9 @@ namespace SkillTalentTrees
             NativeButton(panel.transform, "x", 264, 24, 23, 23, Hide);
             summary = Text(panel.transform, "", 143, 59, 260, 38, 14, Cream);
             float[] x = { 143, 94, 192, 45, 143, 241, 94, 192 }, y = { 108, 181, 181, 254, 254, 254, 327, 327 };
-            for (int i = 1; i < 8; i++) foreach (int parent in TalentState.Parents[i]) Line(new Vector2(x[parent], y[parent] + 22), new Vector2(x[i], y[i] - 22));
+            for (int i = 1; i < TalentState.Count; i++) foreach (int parent in TalentState.Parents[i]) Line(new Vector2(x[parent], y[parent] + 22), new Vector2(x[i], y[i] - 22));
             string[] prefabs = { "AxeStone", "AxeBronze", "Wood", "RoundLog", "FineWood", "AxeIron", "BeltStrength", "Resin" };
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < TalentState.Count; i++)
             {
                 int captured = i;
                 nodes[i] = NativeButton(panel.transform, "", x[i], y[i], 48, 48, () =>
@@ -200,16 +200,16 @@ namespace SkillTalentTrees
         {
             if (!panel || !panel.activeInHierarchy || !Player.m_localPlayer) return;
             TalentState state = Plugin.ActiveState();
-            summary.text = string.Format("Level {0:0}  |  Points: {1}\n{2}", ((Character)Player.m_localPlayer).GetSkillLevel(Skills.SkillType.WoodCutting), state.Available, Plugin.Instance.Practice ? "PRACTICE ALLOCATIONS" : "1 point / 5 levels  |  +5 at level 100");
-            for (int i = 0; i < 8; i++)
+            summary.text = string.Format("Level {0:0}  |  Points: {1}\n{2}", Player.m_localPlayer.GetSkillLevel(Skills.SkillType.WoodCutting), state.Available, Plugin.Instance.Practice ? "PRACTICE ALLOCATIONS" : "1 point / 5 levels  |  +5 at level 100");
+            for (int i = 0; i < TalentState.Count; i++)
             {
                 ranks[i].text = state.Ranks[i] + "/5";
                 ColorBlock cb = nodes[i].colors; cb.normalColor = i == selected ? new Color(1f, .8f, .42f) : (state.Unlocked(i) ? Color.white : new Color(.42f, .42f, .42f)); nodes[i].colors = cb;
             }
-            bool enabled = state.Unlocked(selected);
+            bool unlocked = state.Unlocked(selected);
             detail.text = "<color=#efb042><b>" + Names[selected] + "  " + state.Ranks[selected] + "/5</b></color>\n" + Descriptions[selected];
             string need = ""; foreach (int p in TalentState.Parents[selected]) need += (need.Length > 0 ? " or " : "") + Names[p] + " 5/5";
-            detail.text += "\n<color=#efb042>" + (!enabled ? "Requires " + need : state.Ranks[selected] == 5 ? "Fully trained" : (state.Available <= 0 ? "No available points" : "Click this node to invest 1 point")) + "</color>";
+            detail.text += "\n<color=#efb042>" + (!unlocked ? "Requires " + need : state.Ranks[selected] == 5 ? "Fully trained" : (state.Available <= 0 ? "No available points" : "Click this node to invest 1 point")) + "</color>";
             reset.interactable = !state.ReadOnly && state.Spent > 0;
             SetButtonText(reset, confirmReset ? "Confirm reset" : "Reset talents (free)");
             SetButtonText(practice, Plugin.Instance.Practice ? "Leave practice mode" : "Practice with temporary points");
